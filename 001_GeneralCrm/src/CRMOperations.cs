@@ -69,6 +69,7 @@ namespace General.Crm
                 // duplicates are removed.
                 if (results.Entities.Count > 0) crmEntities.Entities.AddRange(results.Entities);
                 moreRecords = results.MoreRecords;
+                if (displayCount) Console.WriteLine("Retrieve Count :" + pageCount.ToString() + " : " + crmEntities.Entities.Count.ToString());
                 if (moreRecords)
                 {
                     pageCount++;
@@ -78,7 +79,6 @@ namespace General.Crm
                     pagingCookie = string.Format("paging-cookie='{0}' page='{1}'",
                     SecurityElement.Escape(results.PagingCookie), pageCount);
                 }
-                if (displayCount) Console.WriteLine("Retrieve Count :" + pageCount.ToString() + " : " + crmEntities.Entities.Count.ToString());
 
             } while (moreRecords);
 
@@ -250,9 +250,9 @@ namespace General.Crm
                     rowItems.Add(attributeoutVal, null);
                 }
                 // Only the originally requested attributes are read from the record. The appended
-                // display-name columns are filled through attributeMap when their lookup is
-                // processed.
-                for (int i = 0; i < attributesInitialCount; i++) //for each requested attribute
+                // display-name columns, one per lookup, stand between them in the list and are
+                // filled through attributeMap when their lookup is processed.
+                for (int i = 0; i < attributesInitialCount + attributeMap.Count; i++) //for each requested attribute
                 {
 
                     var attribute = attributes[i]; string attributeoutVal = null;

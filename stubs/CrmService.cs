@@ -45,9 +45,7 @@ namespace Stubs
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
-            var record = Records(entityName).FirstOrDefault(r => r.Id == id)
-                ?? throw new InvalidOperationException(entityName + " With Id = " + id + " Does Not Exist");
-            return Project(record, columnSet.AllColumns ? null : columnSet.Columns);
+            return Project(Find(entityName, id), columnSet.AllColumns ? null : columnSet.Columns);
         }
 
         public EntityCollection RetrieveMultiple(QueryBase query)
@@ -83,8 +81,7 @@ namespace Stubs
                 case RetrieveAllEntitiesRequest _:
                     return new RetrieveAllEntitiesResponse { Results = { ["EntityMetadata"] = entities.ToArray() } };
                 case SetStateRequest r:
-                    var record = Records(r.EntityMoniker.LogicalName).FirstOrDefault(e => e.Id == r.EntityMoniker.Id)
-                        ?? throw new InvalidOperationException(r.EntityMoniker.LogicalName + " With Id = " + r.EntityMoniker.Id + " Does Not Exist");
+                    var record = Find(r.EntityMoniker.LogicalName, r.EntityMoniker.Id);
                     record["statecode"] = r.State;
                     record["statuscode"] = r.Status;
                     return new SetStateResponse();
@@ -98,6 +95,9 @@ namespace Stubs
         public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities) => throw new NotSupportedException();
 
         List<Entity> Records(string entityName) => records.TryGetValue(entityName, out var list) ? list : new List<Entity>();
+
+        Entity Find(string entityName, Guid id) => Records(entityName).FirstOrDefault(r => r.Id == id)
+            ?? throw new InvalidOperationException(entityName + " With Id = " + id + " Does Not Exist");
 
         // Lookups compare by the id they point to, option sets by their number.
         static object Value(Entity record, string attribute)

@@ -45,13 +45,13 @@ namespace Stubs
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet)
         {
-            return Project(Find(entityName, id), columnSet.AllColumns ? null : columnSet.Columns);
+            return Project(Find(entityName, id), Columns(columnSet));
         }
 
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
             if (query is QueryExpression expression)
-                return new EntityCollection(Records(expression.EntityName).Select(r => Project(r, expression.ColumnSet.AllColumns ? null : expression.ColumnSet.Columns)).ToList());
+                return new EntityCollection(Records(expression.EntityName).Select(r => Project(r, Columns(expression.ColumnSet))).ToList());
             var fetch = XElement.Parse(((FetchExpression)query).Query);
             var entity = fetch.Element("entity");
             var found = Records(entity.Attribute("name").Value).Where(r => Matches(entity, r, null));
@@ -105,6 +105,8 @@ namespace Stubs
             var value = record.Attributes.TryGetValue(attribute, out var v) ? v : null;
             return value is EntityReference reference ? reference.Id : value is OptionSetValue option ? option.Value : value;
         }
+
+        static IEnumerable<string> Columns(ColumnSet columnSet) => columnSet.AllColumns ? null : columnSet.Columns;
 
         static string[] Columns(XElement element) =>
             element.Element("all-attributes") != null ? null : element.Elements("attribute").Select(a => a.Attribute("name").Value).ToArray();

@@ -68,6 +68,7 @@ namespace Stubs
                 if (type == 0x12) PreLogin(w);
                 else if (type == 0x10) Login(w, message);
                 else if (type == 0x07) Done(w, 0x10, BulkLoad(bulkTable, message));
+                else if (type == 0x06) Done(w, 0x20, 0); // attention: the client cancels the running request
                 else
                 {
                     int at = BitConverter.ToInt32(message, 0);

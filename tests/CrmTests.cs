@@ -12,7 +12,7 @@ using Xunit;
 public class CrmTests
 {
     const string Query = "<fetch {0} count='2'><entity name='account'><attribute name='name' /><attribute name='primarycontactid' />"
-        + "<attribute name='createdon' /><attribute name='revenue' /><attribute name='industrycode' /><order attribute='name' descending='false' />"
+        + "<attribute name='createdon' /><attribute name='revenue' /><attribute name='industrycode' /><attribute name='ownerid' /><order attribute='name' descending='false' />"
         + "<link-entity name='contact' from='contactid' to='primarycontactid' alias='pc'><attribute name='fullname' /></link-entity></entity></fetch>";
     readonly CrmService org = new CrmService();
     readonly Guid ann, contoso;
@@ -26,12 +26,13 @@ public class CrmTests
         org.AddAttribute("account", "createdon", "Created On", "DateTimeType");
         org.AddAttribute("account", "revenue", "Annual Revenue", "MoneyType");
         org.AddAttribute("account", "industrycode", "Industry", "PicklistType");
+        org.AddAttribute("account", "ownerid", "Owner", "OwnerType");
         org.AddAttribute("contact", "fullname", "Full Name", "StringType");
         ann = org.Create(new Entity("contact") { ["fullname"] = "Ann Lee" });
         foreach (var name in new[] { "Fabrikam", "Contoso", "Northwind" })
         {
             var account = new Entity("account") { ["name"] = name, ["primarycontactid"] = new EntityReference("contact", ann) { Name = "Ann Lee" },
-                ["createdon"] = new DateTime(2024, 3, 5), ["revenue"] = new Money(1500m), ["industrycode"] = new OptionSetValue(7) };
+                ["createdon"] = new DateTime(2024, 3, 5), ["revenue"] = new Money(1500m), ["industrycode"] = new OptionSetValue(7), ["ownerid"] = new EntityReference("systemuser", ann) { Name = "Dan Roe" } };
             account.FormattedValues["industrycode"] = "Retail";
             if (name == "Contoso") contoso = org.Create(account); else org.Create(account);
         }
@@ -56,14 +57,14 @@ public class CrmTests
         var records = CRMOperations.FetchCRMData(org, Query);
         var fields = CRMOperations.GetTableFields(org, records, ref attributes, XMLoperations.entities);
         Assert.Equal(new Dictionary<string, string> { ["Account Name"] = "nvarchar", ["primarycontactid"] = "nvarchar", ["Primary Contact"] = "nvarchar",
-            ["Created On"] = "datetime", ["Annual Revenue"] = "nvarchar", ["Industry"] = "nvarchar", ["Full Name(contact)"] = "nvarchar" }, fields);
-        Assert.Equal(new[] { "name", "primarycontactid", "Primary Contact", "createdon", "revenue", "industrycode", "pc.fullname" }, attributes);
+            ["Created On"] = "datetime", ["Annual Revenue"] = "nvarchar", ["Industry"] = "nvarchar", ["ownerid"] = "nvarchar", ["Owner"] = "nvarchar", ["Full Name(contact)"] = "nvarchar" }, fields);
+        Assert.Equal(new[] { "name", "primarycontactid", "Primary Contact", "createdon", "revenue", "industrycode", "ownerid", "Owner", "pc.fullname" }, attributes);
 
         var names = new Dictionary<string, string>();
         var rows = CRMOperations.GetListOfObjects(records, attributes, initialCount, ref names, fields);
         Assert.Equal(3, rows.Count);
         Assert.Equal(new Dictionary<string, object> { ["Account Name"] = "Contoso", ["primarycontactid"] = ann.ToString(), ["Primary Contact"] = "Ann Lee",
-            ["Created On"] = new DateTime(2024, 3, 5), ["Annual Revenue"] = 1500m, ["Industry"] = "Retail", ["Full Name(contact)"] = "Ann Lee" }, (IDictionary<string, object>)rows[0]);
+            ["Created On"] = new DateTime(2024, 3, 5), ["Annual Revenue"] = 1500m, ["Industry"] = "Retail", ["ownerid"] = ann.ToString(), ["Owner"] = "Dan Roe", ["Full Name(contact)"] = "Ann Lee" }, (IDictionary<string, object>)rows[0]);
     }
 
     [Fact]
@@ -94,6 +95,7 @@ public class CrmTests
         Assert.Equal(new[] { "Reader" }, CRMOperations.GetUserRoles(org, out string fetchxml, other.ToString()).Entities.Select(e => e["name"]));
         Assert.StartsWith("<fetch><entity name='role'>", fetchxml);
         Assert.Contains("value='" + other + "'", fetchxml);
+        Assert.Equal(new[] { "Reader" }, CRMOperations.GetUserRoles(org, other.ToString("B")).Entities.Select(e => e["name"]));
         Assert.Equal(new[] { "Admin", "Reader" }, CRMOperations.GetUserRoles(org).Entities.Select(e => e["name"]));
     }
 

@@ -22,6 +22,11 @@ public class XmlTests
         File.Delete(file);
         Assert.Equal(new[] { "name", "primarycontactid", "pc.fullname" }, XMLoperations.ReadAttibuteTags(file, Query));
         Assert.False(File.Exists(file));
+
+        const string Links = "<fetch><entity name='account'><link-entity name='systemuser' from='systemuserid' to='createdby' alias='cb'><attribute name='fullname' />"
+            + "<link-entity name='businessunit' from='businessunitid' to='businessunitid' alias='bu'><attribute name='name' /></link-entity></link-entity>"
+            + "<link-entity name='systemuser' from='systemuserid' to='modifiedby' alias='mb'><attribute name='domainname' /></link-entity></entity></fetch>";
+        Assert.Equal(new[] { "cb.fullname", "bu.name", "mb.domainname" }, XMLoperations.ReadAttibuteTags(file, Links));
     }
 
     [Fact]

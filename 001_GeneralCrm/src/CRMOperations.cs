@@ -170,10 +170,11 @@ namespace General.Crm
                     // Dictionary.Add throws if two attributes resolve to the same display name.
                     tableFields.Add(requiredDisplayName, "datetime");
                 }
-                else if (attributeType.Contains("Lookup"))
+                else if (attributeType.Contains("Lookup") || attributeType.Contains("Owner") || attributeType.Contains("Customer"))
                 {
-                    // A lookup becomes two columns. The raw attribute name holds the record id,
-                    // and the display name holds the referenced record's name.
+                    // A lookup, owner or customer attribute becomes two columns. The raw attribute
+                    // name holds the record id, and the display name holds the referenced record's
+                    // name.
                     if (!attributeMap.Keys.Contains(attribute))
                     {
                         //Lookup values stored with the name 
@@ -412,7 +413,7 @@ namespace General.Crm
             @"<filter type='and'>" +
             @"";
             if (useridGuid != Guid.Empty)
-                fetch += "<condition attribute='systemuserid' operator='eq' value='" + userid.ToString() + "' />";
+                fetch += "<condition attribute='systemuserid' operator='eq' value='" + useridGuid.ToString() + "' />";
             else
                 fetch += @"<condition attribute='systemuserid' operator= 'eq-userid' />";
 

@@ -26,33 +26,36 @@ namespace General.Database
 
         public static void InsertData(Object dataReader, string tableName)
         {
-            SqlBulkCopy bulkData = new SqlBulkCopy(
+            using (SqlBulkCopy bulkData = new SqlBulkCopy(
            conn)
             {
                 DestinationTableName = "[dbo].[" + tableName + "]",
                 BatchSize = 1000
-            };
-            bulkData.WriteToServer((IDataReader)dataReader);
-            bulkData.Close();
+            })
+            {
+                bulkData.WriteToServer((IDataReader)dataReader);
+                bulkData.Close();
+            }
         }
 
         public static void InsertData(DataTable dataReader, string tableName)
         {
-            SqlBulkCopy bulkData = new SqlBulkCopy(
+            using (SqlBulkCopy bulkData = new SqlBulkCopy(
            conn)
             {
                 DestinationTableName = "[dbo].[" + tableName + "]",
                 BatchSize = 1000
-            };
-
-            foreach (DataColumn column in dataReader.Columns)
+            })
             {
-                // Mapping by name means the DataTable column order need not match the destination
-                // table.
-                bulkData.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                foreach (DataColumn column in dataReader.Columns)
+                {
+                    // Mapping by name means the DataTable column order need not match the destination
+                    // table.
+                    bulkData.ColumnMappings.Add(column.ColumnName, column.ColumnName);
+                }
+                bulkData.WriteToServer(dataReader);
+                bulkData.Close();
             }
-            bulkData.WriteToServer(dataReader);
-            bulkData.Close();
         }
         public static void CloseConnection()
         {

@@ -15,44 +15,51 @@ namespace General.XML
         {
             if (fetchXML != null)
             {
-                // The temporary file is removed at the end only when the query was passed as text.
+                // The temporary file is removed at the end, also when reading fails, and only when the
+                // query was passed as text.
                 System.IO.File.WriteAllText(fileName, fetchXML);
             }
             List<string> attibuteTags = new List<string>();
-            // The shared static map is reset on every call, so it holds only the aliases of the
-            // latest query.
-            entities = new Dictionary<string, string>();
-            XmlDocument document = new XmlDocument();
-            document.Load(fileName);
-            var entityNode = document.GetElementsByTagName("link-entity");
-            for (int i = 0; i < entityNode.Count; i++)
+            try
             {
-                if (entityNode[i].Attributes["alias"] != null && !string.IsNullOrEmpty(entityNode[i].Attributes["alias"].Value))
+                // The shared static map is reset on every call, so it holds only the aliases of the
+                // latest query.
+                entities = new Dictionary<string, string>();
+                XmlDocument document = new XmlDocument();
+                document.Load(fileName);
+                var entityNode = document.GetElementsByTagName("link-entity");
+                for (int i = 0; i < entityNode.Count; i++)
                 {
-                    var alias = entityNode[i].Attributes["alias"].Value;
-                    // A repeated alias throws, because Dictionary.Add rejects duplicate keys.
-                    entities.Add(alias, entityNode[i].Attributes["name"].Value);
+                    if (entityNode[i].Attributes["alias"] != null && !string.IsNullOrEmpty(entityNode[i].Attributes["alias"].Value))
+                    {
+                        var alias = entityNode[i].Attributes["alias"].Value;
+                        // A repeated alias throws, because Dictionary.Add rejects duplicate keys.
+                        entities.Add(alias, entityNode[i].Attributes["name"].Value);
+                    }
+                }
+                XmlNodeList mainAttributes = document.SelectNodes("/fetch/entity/attribute");
+                for (int i = 0; i < mainAttributes.Count; i++)
+                {
+                    attibuteTags.Add(mainAttributes[i].Attributes["name"].Value);
+                }
+                foreach (KeyValuePair<string, string> entity in entities)
+                {
+                    // Links are matched by alias, at any depth, so nested links and an entity linked
+                    // twice each give their own attributes.
+                    XmlNodeList attributes = document.SelectNodes("//link-entity[@alias='" + entity.Key + "']/attribute");
+                    string primaryName = entity.Key;
+                    foreach (XmlNode attribute in attributes)
+                    {
+                        attibuteTags.Add(primaryName + "." + attribute.Attributes["name"].Value);
+                    }
                 }
             }
-            XmlNodeList mainAttributes = document.SelectNodes("/fetch/entity/attribute");
-            for (int i = 0; i < mainAttributes.Count; i++)
+            finally
             {
-                attibuteTags.Add(mainAttributes[i].Attributes["name"].Value);
-            }
-            foreach (KeyValuePair<string, string> entity in entities)
-            {
-                // Links are matched by entity name, not alias, and only direct children of the
-                // root entity are read, so nested links add nothing.
-                XmlNodeList attributes = document.SelectNodes("/fetch/entity/link-entity[@name='" + entity.Value + "']/attribute");
-                string primaryName = entity.Key;
-                foreach (XmlNode attribute in attributes)
+                if (fetchXML != null)
                 {
-                    attibuteTags.Add(primaryName + "." + attribute.Attributes["name"].Value);
+                    System.IO.File.Delete(fileName);
                 }
-            }
-            if (fetchXML != null)
-            {
-                System.IO.File.Delete(fileName);
             }
             return attibuteTags;
         }

@@ -125,7 +125,7 @@ namespace General.Crm
 
             //For better reuse purpose, Instead of using AttributeMetadata, Entity metadata can also be used and
             //display name of any attribute can be retrieved from it.
-            AttributeMetadata attributeMetadata = (AttributeMetadata)retrieveAttributeResponse.AttributeMetadata;
+            AttributeMetadata attributeMetadata = retrieveAttributeResponse.AttributeMetadata;
             // This expects a label in the user's language. If there is none, UserLocalizedLabel is
             // null and this throws.
             return attributeMetadata.DisplayName.UserLocalizedLabel.Label;
@@ -321,31 +321,26 @@ namespace General.Crm
         public static EntityMetadata[] GetEntities(IOrganizationService orgService)
         {
             RetrieveAllEntitiesRequest metaDataRequest = new RetrieveAllEntitiesRequest();
-            // This instance is replaced by the Execute result below.
-            RetrieveAllEntitiesResponse metaDataResponse = new RetrieveAllEntitiesResponse();
 
             //Only entity level metadata is requested, without attributes.
             metaDataRequest.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Entity;
 
             // Execute the request
-            metaDataResponse = (RetrieveAllEntitiesResponse)orgService.Execute(metaDataRequest);
+            RetrieveAllEntitiesResponse metaDataResponse = (RetrieveAllEntitiesResponse)orgService.Execute(metaDataRequest);
 
-            EntityMetadata[] eMetadatas = metaDataResponse.EntityMetadata;
-
-            return eMetadatas;
+            return metaDataResponse.EntityMetadata;
         }
 
-        //method to get entites with perticular publisher prefix only
+        //method to get entities with particular publisher prefix only
         public static EntityMetadata[] GetCustomEntities(IOrganizationService orgService, string[] publisherPrefix)
         {
             RetrieveAllEntitiesRequest metaDataRequest = new RetrieveAllEntitiesRequest();
-            RetrieveAllEntitiesResponse metaDataResponse = new RetrieveAllEntitiesResponse();
 
             //Only entity level metadata is requested, without attributes.
             metaDataRequest.EntityFilters = Microsoft.Xrm.Sdk.Metadata.EntityFilters.Entity;
 
             // Execute the request
-            metaDataResponse = (RetrieveAllEntitiesResponse)orgService.Execute(metaDataRequest);
+            RetrieveAllEntitiesResponse metaDataResponse = (RetrieveAllEntitiesResponse)orgService.Execute(metaDataRequest);
 
             EntityMetadata[] eMetadatas = metaDataResponse.EntityMetadata;
             List<EntityMetadata> extractedEntities = new List<EntityMetadata>();
@@ -362,14 +357,14 @@ namespace General.Crm
         }
 
         //Checks if the entity has publisher prefix
-        private static bool IsPrefixMatches(string[] publisherPrefix, string entitySchecma)
+        private static bool IsPrefixMatches(string[] publisherPrefix, string entitySchema)
         {
             bool containsPrefix = false;
             // This is a substring match, not a prefix match, and it is case-sensitive. An empty
             // prefix array matches nothing.
             foreach (var item in publisherPrefix)
             {
-                if (entitySchecma.Contains(item))
+                if (entitySchema.Contains(item))
                 {
                     containsPrefix = true;
                     break;
@@ -410,8 +405,7 @@ namespace General.Crm
          @"<order attribute='name' descending='false' />" +
           @"<link-entity name='systemuserroles' from='roleid' to='roleid' visible='false' intersect='true'>" +
            @"<link-entity name='systemuser' from='systemuserid' to='systemuserid' alias='ac'>" +
-            @"<filter type='and'>" +
-            @"";
+            @"<filter type='and'>";
             if (useridGuid != Guid.Empty)
                 fetch += "<condition attribute='systemuserid' operator='eq' value='" + useridGuid.ToString() + "' />";
             else
@@ -444,13 +438,13 @@ namespace General.Crm
                         LogicalName = entityName,
                     },
 
-                    State = new OptionSetValue((int)(0)),
-                    Status = new OptionSetValue((int)(1))
+                    State = new OptionSetValue(0),
+                    Status = new OptionSetValue(1)
                 };
                 orgService.Execute(setStateRequest);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any failure, including a bad state or status value for the entity, is reported
                 // only as false, and the exception is discarded.
@@ -471,13 +465,13 @@ namespace General.Crm
                         LogicalName = entityName,
                     },
 
-                    State = new OptionSetValue((int)(1)),
-                    Status = new OptionSetValue((int)(2))
+                    State = new OptionSetValue(1),
+                    Status = new OptionSetValue(2)
                 };
                 orgService.Execute(setStateRequest);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any failure is reported only as false, and the exception is discarded.
                 return false;
@@ -488,8 +482,7 @@ namespace General.Crm
         //Get CRM Organization name
         public static string GetCRMOrgName(IOrganizationService orgService)
         {
-            QueryExpression query;
-            query = new QueryExpression("organization");
+            QueryExpression query = new QueryExpression("organization");
             query.ColumnSet = new ColumnSet(new string[] { "name" });
             EntityCollection organizations = orgService.RetrieveMultiple(query);
             // This expects at least one organization row. With none, organization is null and the

@@ -65,7 +65,6 @@ namespace General.Database
         public static DataTable SelectQuery(string query)
         {
             DataSet dataSet = new DataSet();
-            SqlCommand command = new SqlCommand(query, conn);
 
             using (SqlDataAdapter adapter = new SqlDataAdapter(query, conn))
             {
@@ -142,8 +141,8 @@ namespace General.Database
         public static bool IsTableExists(string tableName)
         {
             DataSet dataSet = new DataSet();
-            string isTableExistsquryString = "SELECT CASE WHEN OBJECT_ID(@objectName, 'U') IS NOT NULL THEN 1 ELSE 0 END";
-            SqlCommand command = new SqlCommand(isTableExistsquryString, conn);
+            string isTableExistsQueryString = "SELECT CASE WHEN OBJECT_ID(@objectName, 'U') IS NOT NULL THEN 1 ELSE 0 END";
+            SqlCommand command = new SqlCommand(isTableExistsQueryString, conn);
             // The name is looked up only in the dbo schema, and 'U' limits OBJECT_ID to user
             // tables.
             command.Parameters.AddWithValue("@objectName", "dbo." + tableName);
@@ -153,7 +152,7 @@ namespace General.Database
                 adapter.Fill(dataSet);
             }
             // The scalar query returns one row holding 1 or 0.
-            return dataSet.Tables.Count > 0 ? ((int)dataSet.Tables[0].Rows[0][0] == 1 ? true : false) : false;
+            return dataSet.Tables.Count > 0 ? (int)dataSet.Tables[0].Rows[0][0] == 1 : false;
 
 
 
@@ -197,11 +196,6 @@ namespace General.Database
             var tb = new DataTable(tableName);
             foreach (KeyValuePair<string, string> attribute in attributes)
             {
-                string objAttribute = attribute.Key;
-                if (objAttribute.Contains('.'))
-                {
-                    objAttribute = objAttribute.Replace('.', '_'); //Replacing the '.if exists.
-                }
                 // Columns are named by the dictionary value, and the same value is used as the
                 // lookup key below.
                 tb.Columns.Add(attribute.Value,

@@ -19,7 +19,7 @@ namespace General.XML
                 // query was passed as text.
                 System.IO.File.WriteAllText(fileName, fetchXML);
             }
-            List<string> attibuteTags = new List<string>();
+            List<string> attributeTags = new List<string>();
             try
             {
                 // The shared static map is reset on every call, so it holds only the aliases of the
@@ -40,17 +40,16 @@ namespace General.XML
                 XmlNodeList mainAttributes = document.SelectNodes("/fetch/entity/attribute");
                 for (int i = 0; i < mainAttributes.Count; i++)
                 {
-                    attibuteTags.Add(mainAttributes[i].Attributes["name"].Value);
+                    attributeTags.Add(mainAttributes[i].Attributes["name"].Value);
                 }
                 foreach (KeyValuePair<string, string> entity in entities)
                 {
                     // Links are matched by alias, at any depth, so nested links and an entity linked
                     // twice each give their own attributes.
                     XmlNodeList attributes = document.SelectNodes("//link-entity[@alias='" + entity.Key + "']/attribute");
-                    string primaryName = entity.Key;
                     foreach (XmlNode attribute in attributes)
                     {
-                        attibuteTags.Add(primaryName + "." + attribute.Attributes["name"].Value);
+                        attributeTags.Add(entity.Key + "." + attribute.Attributes["name"].Value);
                     }
                 }
             }
@@ -61,7 +60,7 @@ namespace General.XML
                     System.IO.File.Delete(fileName);
                 }
             }
-            return attibuteTags;
+            return attributeTags;
         }
 
         public static string ReadFileAndFormat(string fileName)
